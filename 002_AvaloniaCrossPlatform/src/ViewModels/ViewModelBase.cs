@@ -1,0 +1,8 @@
+using ReactiveUI;
+
+namespace AvaloniaCrossPlatform.ViewModels
+{
+    public class ViewModelBase : ReactiveObject
+    {
+    }
+}
