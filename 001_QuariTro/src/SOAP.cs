@@ -185,7 +185,7 @@ namespace QuariTro
     #region Helper
     private async Task<HttpResponseMessage> PostSoapRequest(string url, string xmlString)
     {
-      var client = GetClient(url);
+      var client = await GetClient(url);
       // Ten minutes instead of HttpClient's 100-second default, so that large uploads can finish.
       // It must be set before the first request on this client.
       client.Timeout = new TimeSpan(0, 10, 0);
@@ -221,7 +221,7 @@ namespace QuariTro
     /// Builds a new HttpClient for each request, with credentials chosen by
     /// AuthenticationSettings.Type.
     /// </summary>
-    private HttpClient GetClient(string url)
+    private async Task<HttpClient> GetClient(string url)
     {
       HttpClient client = new();
       var type = Settings.AuthenticationSettings.Type;
@@ -241,13 +241,15 @@ namespace QuariTro
           break;
 
         case IAuthenticationSettings.AuthorizationType.Oauth:
-          // Oauth adds no credentials to the client here.
+          // A bearer token is fetched for every request.
+          var bearerToken = await ((OAuthSettings)Settings.AuthenticationSettings).GetBearerToken();
+          client.DefaultRequestHeaders.Add("Authorization", "Bearer " + bearerToken);
           break;
 
         default:
-          // Basic and any other type read Username and Password through NTLMSettings. For example,
+          // Basic and any other type read Username and Password through BasicSettings. For example,
           // "user:pw" gives the header "Basic dXNlcjpwdw==".
-          NTLMSettings basic_settings = (NTLMSettings)Settings.AuthenticationSettings;
+          BasicSettings basic_settings = (BasicSettings)Settings.AuthenticationSettings;
           string byteString = basic_settings.Username + ":" + basic_settings.Password;
           var byteArray = Encoding.UTF8.GetBytes(byteString);
           string credentials = "Basic " + Convert.ToBase64String(byteArray);

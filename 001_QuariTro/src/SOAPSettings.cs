@@ -13,8 +13,7 @@ namespace QuariTro
       this.AgentId = agentId;
       this.Protocol = IWebServiceSettings.WebServiceProtocol.SOAP;
 
-      // Only NTLM and Oauth settings are stored. For any other type, AuthenticationSettings stays
-      // null.
+      // A type not listed here leaves AuthenticationSettings null.
       switch (settings.Type)
       {
         case IAuthenticationSettings.AuthorizationType.NTLM:
@@ -23,6 +22,10 @@ namespace QuariTro
 
         case IAuthenticationSettings.AuthorizationType.Oauth:
           this.AuthenticationSettings = (OAuthSettings)settings;
+          break;
+
+        case IAuthenticationSettings.AuthorizationType.Basic:
+          this.AuthenticationSettings = (BasicSettings)settings;
           break;
       }
     }

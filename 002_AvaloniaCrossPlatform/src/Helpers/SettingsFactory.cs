@@ -26,7 +26,7 @@ namespace AvaloniaCrossPlatform.Helpers
                     return new BasicSettings(settings.WebServiceUserName, settings.WebServicePassword);
                 case IAuthenticationSettings.AuthorizationType.NTLM:
                     return new NTLMSettings(settings.WebServiceUserName, settings.WebServicePassword);
-                case IAuthenticationSettings.AuthorizationType.OAuth:
+                case IAuthenticationSettings.AuthorizationType.Oauth:
                     return new OAuthSettings(settings.WebServiceUserName, settings.WebServicePassword, settings.WebServiceTokenURL);
                 default:
                     return null;

@@ -245,7 +245,7 @@ namespace AvaloniaCrossPlatform.ViewModels
                 {
                     "basic" => IAuthenticationSettings.AuthorizationType.Basic,
                     "ntlm" => IAuthenticationSettings.AuthorizationType.NTLM,
-                    "oauth" => IAuthenticationSettings.AuthorizationType.OAuth,
+                    "oauth" => IAuthenticationSettings.AuthorizationType.Oauth,
                     _ => Settings.AuthorizationType
                 };
             }
