@@ -2,6 +2,8 @@ using Avalonia;
 using Avalonia.Headless;
 using Avalonia.ReactiveUI;
 using AvaloniaCrossPlatform;
+using AvaloniaCrossPlatform.Models;
+using AvaloniaCrossPlatform.ViewModels;
 
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(QuariTro.Tests.TestAppBuilder))]
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -15,17 +17,42 @@ namespace QuariTro.Tests
     }
 
     /// <summary>
-    /// A fresh ApplicationData for one test: XDG_CONFIG_HOME points at a new temporary folder.
+    /// A fresh ApplicationData for one test: XDG_CONFIG_HOME points at a new temporary folder, and a
+    /// fake xdg-open first on PATH records what the program hands to the desktop's opener.
     /// </summary>
     public class TestProfile
     {
+        private static readonly string originalPath = Environment.GetEnvironmentVariable("PATH");
+
         public string Root { get; } = Directory.CreateTempSubdirectory("quarevel-test-").FullName;
         public string QuarevelFolder => Path.Combine(Root, "Quarevel");
+        public string CheckOutFolder => Path.Combine(Root, "checkout");
+        public string Opened => Path.Combine(Root, "opened.txt");
 
         public TestProfile()
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Root);
             Directory.CreateDirectory(QuarevelFolder);
+            Directory.CreateDirectory(CheckOutFolder);
+            string bin = Directory.CreateDirectory(Path.Combine(Root, "bin")).FullName;
+            File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" >> '{Opened}'\n");
+            File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), (UnixFileMode)0b111_101_101);
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + originalPath);
+        }
+
+        /// <summary>
+        /// Waits, letting the UI thread run, until the item's row shows one of the statuses.
+        /// </summary>
+        public static async Task<QuarevelItem> Row(MainViewModel vm, string guid, params string[] statuses)
+        {
+            for (int i = 0; i < 600; i++)
+            {
+                var row = vm.Items.FirstOrDefault(r => r.Guid == guid);
+                if (row != null && statuses.Contains(row.Status))
+                    return row;
+                await Task.Delay(50);
+            }
+            throw new Xunit.Sdk.XunitException($"{guid} did not reach {string.Join("/", statuses)}: {vm.Items.FirstOrDefault(r => r.Guid == guid)}");
         }
     }
 }
