@@ -42,8 +42,6 @@ namespace AvaloniaCrossPlatform
                 QuarevelLogger.LogError($"Unobserved task exception: {e.Exception}");
             };
 
-            InitMainViewModelAsync();
-
             UrlsOpened += App_UrlsOpened;
 
             if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
@@ -84,6 +82,9 @@ namespace AvaloniaCrossPlatform
 
                 QuarevelLogger.LogInfo("Single view platform initialized");
             }
+
+            // Queued start arguments are handled once the window is set up.
+            InitMainViewModelAsync();
 
             base.OnFrameworkInitializationCompleted();
         }

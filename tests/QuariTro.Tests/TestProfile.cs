@@ -1,6 +1,8 @@
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.ReactiveUI;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Threading;
 using AvaloniaCrossPlatform;
 using AvaloniaCrossPlatform.Models;
 using AvaloniaCrossPlatform.ViewModels;
@@ -38,6 +40,22 @@ namespace QuariTro.Tests
             File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" >> '{Opened}'\n");
             File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), (UnixFileMode)0b111_101_101);
             Environment.SetEnvironmentVariable("PATH", bin + ":" + originalPath);
+        }
+
+        /// <summary>
+        /// Starts the program's own App as Program.Main does: a classic desktop lifetime with the
+        /// arguments, then the framework's start, then the main window shown.
+        /// </summary>
+        public static ClassicDesktopStyleApplicationLifetime StartApp(params string[] args)
+        {
+            var app = new App();
+            var desktop = new ClassicDesktopStyleApplicationLifetime { Args = args };
+            app.ApplicationLifetime = desktop;
+            app.Initialize();
+            app.OnFrameworkInitializationCompleted();
+            desktop.MainWindow.Show();
+            Dispatcher.UIThread.RunJobs();
+            return desktop;
         }
 
         /// <summary>

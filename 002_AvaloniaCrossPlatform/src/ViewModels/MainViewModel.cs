@@ -57,7 +57,7 @@ namespace AvaloniaCrossPlatform.ViewModels
                     Guid = item.Guid,
                     Name = item.Name,
                     File = item.LocalFile,
-                    DateTime = DateTime.Now.ToShortDateString(),
+                    DateTime = item.Updated.ToShortDateString(),
                     Status = item.Status.ToString(),
                     Information = item.Information
                 });
@@ -337,7 +337,8 @@ namespace AvaloniaCrossPlatform.ViewModels
 
         private void ContextMenuDeleteAction(IList parameter)
         {
-            foreach (QuarevelItem item in parameter.OfType<QuarevelItem>())
+            // A copy: removing from Items also removes from the grid's SelectedItems.
+            foreach (QuarevelItem item in parameter.OfType<QuarevelItem>().ToList())
             {
                 var content = contentMgt.Get(item.Guid);
                 if (content != null)

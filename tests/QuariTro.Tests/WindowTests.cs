@@ -1,0 +1,150 @@
+using System.Reactive.Linq;
+using System.Text.Json.Nodes;
+using System.Threading;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using AvaloniaCrossPlatform;
+using AvaloniaCrossPlatform.Models;
+using AvaloniaCrossPlatform.ViewModels;
+using Xunit;
+using static QuariTro.IAuthenticationSettings.AuthorizationType;
+using static QuariTro.IWebServiceSettings.WebServiceProtocol;
+
+namespace QuariTro.Tests
+{
+    /// <summary>
+    /// Jobs 2, 4, 5 (as a link), 6, 7 and 10 through App and MainViewModel as the program joins them.
+    /// </summary>
+    public class WindowTests
+    {
+        private const string Guid = "11111111-2222-3333-4444-555555555555";
+
+        private static JsonObject SavedSettings(TestProfile profile) =>
+            JsonNode.Parse(File.ReadAllText(Path.Combine(profile.QuarevelFolder, "Settings.json"))).AsObject();
+
+        private static MenuItem Menu(ClassicDesktopStyleApplicationLifetime desktop, string header)
+        {
+            var grid = desktop.MainWindow.GetVisualDescendants().OfType<DataGrid>().Single(g => g.Name == "MyGrid");
+            grid.SelectedItem = grid.ItemsSource.Cast<QuarevelItem>().First();
+            grid.ContextMenu.Open(grid);
+            Dispatcher.UIThread.RunJobs();
+            return grid.ContextMenu.Items.OfType<MenuItem>().Single(m => (string)m.Header == header);
+        }
+
+        private static void SaveList(TestProfile profile, string localFile)
+        {
+            File.WriteAllText(Path.Combine(profile.QuarevelFolder, "QuarevelContents.json"),
+                $$"""[{"Name":"Notes","Guid":"{{Guid}}","Status":1,"LocalFile":"{{localFile}}"},{"Name":"Other","Guid":"g2","Status":3}]""");
+        }
+
+        [AvaloniaFact]
+        public async Task SavedSettingsComeBackInNewViewModel()
+        {
+            var profile = new TestProfile();
+            var vm = new MainViewModel();
+            vm.Settings.CheckOutFolder = profile.CheckOutFolder;
+            vm.Settings.QuarevelUserName = "bob";
+            vm.Settings.WebServiceURL = "http://localhost/rest";
+            vm.Settings.WebServicePassword = "pw";
+            vm.Settings.WebServiceProtocol = REST;
+            vm.Settings.AuthorizationType = Oauth;
+
+            await vm.SaveSettingsCommand.Execute();
+
+            var again = new MainViewModel().Settings;
+            Assert.Equal((profile.CheckOutFolder, "bob", "http://localhost/rest", "pw", REST, Oauth),
+                (again.CheckOutFolder, again.QuarevelUserName, again.WebServiceURL, again.WebServicePassword, again.WebServiceProtocol, again.AuthorizationType));
+        }
+
+        [AvaloniaTheory]
+        [InlineData("soap", "BASIC", SOAP, Basic)]
+        [InlineData("gopher", "kerberos", REST, NTLM)]
+        public async Task ConfigLinkAtStartSetsAndSavesSettings(string protocol, string authtype, IWebServiceSettings.WebServiceProtocol expectedProtocol, IAuthenticationSettings.AuthorizationType expectedAuth)
+        {
+            var profile = new TestProfile();
+            File.WriteAllText(Path.Combine(profile.QuarevelFolder, "Settings.json"), """{"WebServiceProtocol":1,"AuthorizationType":1}""");
+            TestProfile.StartApp($"quarevel:?action=config&username=ann&password=pw&url=http://erp/ws&tokenurl=http://erp/token&protocol={protocol}&authtype={authtype}");
+
+            for (int i = 0; i < 200 && !File.ReadAllText(Path.Combine(profile.QuarevelFolder, "Settings.json")).Contains("ann"); i++)
+                await Task.Delay(50);
+            var saved = SavedSettings(profile);
+            Assert.Equal(("ann", "pw", "http://erp/ws", "http://erp/token", (int)expectedProtocol, (int)expectedAuth),
+                ((string)saved["WebServiceUserName"], (string)saved["WebServicePassword"], (string)saved["WebServiceURL"], (string)saved["WebServiceTokenURL"],
+                 (int)saved["WebServiceProtocol"], (int)saved["AuthorizationType"]));
+        }
+
+        [AvaloniaFact]
+        public async Task CheckOutLinkAtStartChecksItemOut()
+        {
+            var profile = new TestProfile();
+            using var service = new ConnectorStandIn(profile, ConnectorStandIn.Item(Guid, "notes.txt"));
+            File.WriteAllText(Path.Combine(service.Storage, "notes.txt"), "first version");
+            await service.Connect(REST, Basic).SaveSettings();
+
+            var desktop = TestProfile.StartApp("quarevel:?action=checkout", $"quarevel:?action=checkout&guid={Guid}");
+            var vm = (MainViewModel)desktop.MainWindow.DataContext;
+
+            var row = await TestProfile.Row(vm, Guid, "CheckedOut", "Error");
+            Assert.Equal("CheckedOut", row.Status);
+            Assert.Single(vm.Items);
+            Assert.Equal("first version", File.ReadAllText(Path.Combine(profile.CheckOutFolder, "notes.txt")));
+        }
+
+        [AvaloniaFact]
+        public async Task SecondStartHandsLinkToRunningWindow()
+        {
+            var profile = new TestProfile();
+            var vm = (MainViewModel)TestProfile.StartApp().MainWindow.DataContext;
+            using var running = new Mutex(true, "Quarevel.ImageConnector", out _);
+
+            typeof(App).Assembly.EntryPoint.Invoke(null, [new[] { "quarevel:?action=config&username=handed&protocol=rest" }]);
+
+            for (int i = 0; i < 200 && vm.Settings.WebServiceUserName != "handed"; i++)
+                await Task.Delay(50);
+            Assert.Equal(("handed", REST), (vm.Settings.WebServiceUserName, vm.Settings.WebServiceProtocol));
+            running.ReleaseMutex();
+        }
+
+        [AvaloniaFact]
+        public void DeleteRemovesRowAndSavedItem()
+        {
+            var profile = new TestProfile();
+            SaveList(profile, "/nowhere/notes.txt");
+            var desktop = TestProfile.StartApp();
+            var vm = (MainViewModel)desktop.MainWindow.DataContext;
+            var errors = new List<Exception>();
+            vm.ContextMenuDeleteCommand.ThrownExceptions.Subscribe(errors.Add);
+
+            var delete = Menu(desktop, "Delete");
+            delete.Command.Execute(delete.CommandParameter);
+            Dispatcher.UIThread.RunJobs();
+
+            Assert.Empty(errors);
+            Assert.Equal(["g2"], vm.Items.Select(i => i.Guid));
+            var saved = JsonNode.Parse(File.ReadAllText(Path.Combine(profile.QuarevelFolder, "QuarevelContents.json"))).AsArray();
+            Assert.Equal(["g2"], saved.Select(i => (string)i["Guid"]));
+        }
+
+        [AvaloniaTheory]
+        [InlineData("Open", false)]
+        [InlineData("Open Location", true)]
+        public async Task OpenHandsFileOrFolderToDesktopOpener(string header, bool folder)
+        {
+            var profile = new TestProfile();
+            string file = Path.Combine(profile.CheckOutFolder, "notes.txt");
+            File.WriteAllText(file, "text");
+            SaveList(profile, file);
+            var desktop = TestProfile.StartApp();
+
+            var open = Menu(desktop, header);
+            open.Command.Execute(open.CommandParameter);
+
+            for (int i = 0; i < 200 && !File.Exists(profile.Opened); i++)
+                await Task.Delay(50);
+            Assert.Equal(folder ? profile.CheckOutFolder : file, File.ReadAllText(profile.Opened).Trim());
+        }
+    }
+}
