@@ -22,9 +22,6 @@ namespace QuariTro.Tests
     {
         private const string Guid = "11111111-2222-3333-4444-555555555555";
 
-        private static JsonObject SavedSettings(TestProfile profile) =>
-            JsonNode.Parse(File.ReadAllText(Path.Combine(profile.QuarevelFolder, "Settings.json"))).AsObject();
-
         private static MenuItem Menu(ClassicDesktopStyleApplicationLifetime desktop, string header)
         {
             var grid = desktop.MainWindow.GetVisualDescendants().OfType<DataGrid>().Single(g => g.Name == "MyGrid");
@@ -70,7 +67,7 @@ namespace QuariTro.Tests
 
             for (int i = 0; i < 200 && !File.ReadAllText(Path.Combine(profile.QuarevelFolder, "Settings.json")).Contains("ann"); i++)
                 await Task.Delay(50);
-            var saved = SavedSettings(profile);
+            var saved = JsonNode.Parse(File.ReadAllText(Path.Combine(profile.QuarevelFolder, "Settings.json")));
             Assert.Equal(("ann", "pw", "http://erp/ws", "http://erp/token", (int)expectedProtocol, (int)expectedAuth),
                 ((string)saved["WebServiceUserName"], (string)saved["WebServicePassword"], (string)saved["WebServiceURL"], (string)saved["WebServiceTokenURL"],
                  (int)saved["WebServiceProtocol"], (int)saved["AuthorizationType"]));
