@@ -66,6 +66,9 @@ namespace QuariTro
         private string GetFullPath(string filename)
         {
             var ret = Settings.Address;
+            // A port in the settings is used unless the address names one itself.
+            if (Settings.Port > 0 && Uri.TryCreate(ret, UriKind.Absolute, out var uri) && uri.IsDefaultPort)
+                ret = new UriBuilder(uri) { Port = Settings.Port }.Uri.AbsoluteUri.TrimEnd('/');
 
             if (!string.IsNullOrEmpty(Settings.Path))
             {

@@ -50,6 +50,12 @@ namespace QuariTro
 
                 Worker = new BackgroundWorker();
                 Worker.DoWork += Worker_DoWork;
+                // An entry added while the worker was ending is picked up by a new run.
+                Worker.RunWorkerCompleted += (s, e) =>
+                {
+                    lock (WatchList)
+                        if (e.Error == null && WatchList.Count > 0 && !Worker.IsBusy) Worker.RunWorkerAsync();
+                };
             }
         }
 
@@ -63,20 +69,23 @@ namespace QuariTro
         {
             while (WatchList.Count > 0)
             {
-                // Iterates over a copy so entries can be removed inside the loop.
-                foreach (var f in WatchList.ToList())
+                // Iterates over a copy so entries can be removed inside the loop. The list is
+                // shared with the watcher's event thread, so it is only touched under its lock.
+                List<string> copy;
+                lock (WatchList) copy = WatchList.ToList();
+                foreach (var f in copy)
                 {
                     if (File.Exists(f))
                     {
                         if (IsFileReady(f))
                         {
                             Changed?.Invoke(f);
-                            WatchList.Remove(f);
+                            lock (WatchList) WatchList.Remove(f);
                         }
                     }
                     else
                     {
-                        WatchList.Remove(f);
+                        lock (WatchList) WatchList.Remove(f);
                     }
                 }
                 Thread.Sleep(1000);
@@ -110,10 +119,13 @@ namespace QuariTro
 
         private void AddToWatchList(string path)
         {
-            if (!WatchList.Contains(path)) WatchList.Add(path);
-            // Starts the worker only when it is idle. A running worker picks up the new entry on
-            // its next pass.
-            if (!Worker.IsBusy) Worker.RunWorkerAsync();
+            lock (WatchList)
+            {
+                if (!WatchList.Contains(path)) WatchList.Add(path);
+                // Starts the worker only when it is idle. A running worker picks up the new entry
+                // on its next pass.
+                if (!Worker.IsBusy) Worker.RunWorkerAsync();
+            }
         }
 
         /// <summary>

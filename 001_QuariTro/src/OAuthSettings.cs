@@ -33,7 +33,7 @@ namespace QuariTro
         public async Task<string> GetBearerToken()
         {
             // Create an HttpClient instance
-            HttpClient client = new HttpClient();
+            using HttpClient client = new HttpClient();
 
             // Step 1: Build the request
             var requestBody = new StringContent($"grant_type=client_credentials&scope=https://api.businesscentral.dynamics.com/.default&client_id={Uri.EscapeDataString(ClientId ?? "")}&client_secret={Uri.EscapeDataString(ClientSecret ?? "")}");
@@ -42,7 +42,7 @@ namespace QuariTro
             requestBody.Headers.ContentType = new MediaTypeHeaderValue("application/x-www-form-urlencoded");
 
             // Step 2: Send the request
-            var response = await client.PostAsync(TokenUrl, requestBody);
+            using var response = await client.PostAsync(TokenUrl, requestBody);
 
             // Step 3: Process the response
             if (response.IsSuccessStatusCode)

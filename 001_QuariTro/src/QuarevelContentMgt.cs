@@ -122,6 +122,7 @@ namespace QuariTro
             {
                 var json = System.Text.Json.JsonSerializer.Serialize(QuarevelContents,
                     new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
+                Directory.CreateDirectory(Path.GetDirectoryName(contentFileName));
                 File.WriteAllText(contentFileName, json);
                 QuarevelLogger.LogInfo($"QuarevelContents saved to {contentFileName}");
             }
@@ -174,29 +175,40 @@ namespace QuariTro
             StatusUpdate?.Invoke(guid, "Requesting checkout", "");
             // Each later step runs only while the status is not Error. After a failed step the
             // remaining steps are skipped, but the item is still stored and WorkStopped is raised.
-            QuarevelContent content = await RequestCheckOut(guid).ConfigureAwait(false);
-
-            if (content.Status != QuarevelEnum.ContentStatus.Error)
+            // A step that throws counts as a failed step.
+            QuarevelContent content = null;
+            try
             {
-                StatusUpdate?.Invoke(guid, "Downloading file", "");
-                QuarevelResult getFileResult = await GetFileFromStorage(content).ConfigureAwait(false);
-                if (!getFileResult.Success)
+                content = await RequestCheckOut(guid).ConfigureAwait(false);
+
+                if (content.Status != QuarevelEnum.ContentStatus.Error)
                 {
-                    content.Status = QuarevelEnum.ContentStatus.Error;
-                    content.Information = getFileResult.Message;
+                    StatusUpdate?.Invoke(guid, "Downloading file", "");
+                    QuarevelResult getFileResult = await GetFileFromStorage(content).ConfigureAwait(false);
+                    if (!getFileResult.Success)
+                    {
+                        content.Status = QuarevelEnum.ContentStatus.Error;
+                        content.Information = getFileResult.Message;
+                    }
+                }
+
+                // Confirmation is asked for only after the download succeeds. The file is opened only
+                // once the service has confirmed.
+                if (content.Status != QuarevelEnum.ContentStatus.Error)
+                {
+                    StatusUpdate?.Invoke(guid, "Confirming checkout", "");
+                    var ok = await ConfirmCheckOut(guid).ConfigureAwait(false);
+                    if (ok)
+                        content.Status = QuarevelEnum.ContentStatus.CheckedOut;
+                    else
+                        content.Status = QuarevelEnum.ContentStatus.Error;
                 }
             }
-
-            // Confirmation is asked for only after the download succeeds. The file is opened only
-            // once the service has confirmed.
-            if (content.Status != QuarevelEnum.ContentStatus.Error)
+            catch (Exception ex)
             {
-                StatusUpdate?.Invoke(guid, "Confirming checkout", "");
-                var ok = await ConfirmCheckOut(guid).ConfigureAwait(false);
-                if (ok)
-                    content.Status = QuarevelEnum.ContentStatus.CheckedOut;
-                else
-                    content.Status = QuarevelEnum.ContentStatus.Error;
+                content ??= new QuarevelContent() { Guid = guid, Updated = DateTime.Now };
+                content.Status = QuarevelEnum.ContentStatus.Error;
+                content.Information = ex.Message;
             }
 
             if (content.Status == QuarevelEnum.ContentStatus.CheckedOut)
@@ -236,42 +248,50 @@ namespace QuariTro
             QuarevelLogger.LogInfo($"CheckIn initiated for {content.Guid}");
 
             StatusUpdate?.Invoke(guid, "Requesting checkin", "");
-            QuarevelContent checkInResponse = await RequestCheckIn(content).ConfigureAwait(false);
-            // From here on the steps work on the stored item. Its Status after this call decides
-            // whether the upload runs.
-            checkInResponse.TransferStatus(ref content);
-            if (content.Status != QuarevelEnum.ContentStatus.Error)
+            try
             {
-                StatusUpdate?.Invoke(guid, "Uploading file", "");
-                QuarevelResult uploadFileResult = await UploadFileToStorage(content).ConfigureAwait(false);
-                if (!uploadFileResult.Success)
+                QuarevelContent checkInResponse = await RequestCheckIn(content).ConfigureAwait(false);
+                // From here on the steps work on the stored item. Its Status after this call decides
+                // whether the upload runs.
+                checkInResponse.TransferStatus(ref content);
+                if (content.Status != QuarevelEnum.ContentStatus.Error)
                 {
-                    content.Status = QuarevelEnum.ContentStatus.Error;
-                    content.Information = uploadFileResult.Message;
+                    StatusUpdate?.Invoke(guid, "Uploading file", "");
+                    QuarevelResult uploadFileResult = await UploadFileToStorage(content).ConfigureAwait(false);
+                    if (!uploadFileResult.Success)
+                    {
+                        content.Status = QuarevelEnum.ContentStatus.Error;
+                        content.Information = uploadFileResult.Message;
+                    }
+                }
+
+                // Images are sent only after the file upload succeeds. The check-in is confirmed only
+                // after every image has been sent.
+                if (content.Status != QuarevelEnum.ContentStatus.Error)
+                {
+                    StatusUpdate?.Invoke(guid, "Uploading images", "");
+                    QuarevelResult uploadImagesResult = await UploadImages(content).ConfigureAwait(false);
+                    if (!uploadImagesResult.Success)
+                    {
+                        content.Status = QuarevelEnum.ContentStatus.Error;
+                        content.Information = uploadImagesResult.Message;
+                    }
+                }
+
+                if (content.Status != QuarevelEnum.ContentStatus.Error)
+                {
+                    StatusUpdate?.Invoke(guid, "Confirming checkin", "");
+                    var ok = await ConfirmCheckIn(content).ConfigureAwait(false);
+                    if (ok)
+                        content.Status = QuarevelEnum.ContentStatus.CheckedIn;
+                    else
+                        content.Status = QuarevelEnum.ContentStatus.Error;
                 }
             }
-
-            // Images are sent only after the file upload succeeds. The check-in is confirmed only
-            // after every image has been sent.
-            if (content.Status != QuarevelEnum.ContentStatus.Error)
+            catch (Exception ex)
             {
-                StatusUpdate?.Invoke(guid, "Uploading images", "");
-                QuarevelResult uploadImagesResult = await UploadImages(content).ConfigureAwait(false);
-                if (!uploadImagesResult.Success)
-                {
-                    content.Status = QuarevelEnum.ContentStatus.Error;
-                    content.Information = uploadImagesResult.Message;
-                }
-            }
-
-            if (content.Status != QuarevelEnum.ContentStatus.Error)
-            {
-                StatusUpdate?.Invoke(guid, "Confirming checkin", "");
-                var ok = await ConfirmCheckIn(content).ConfigureAwait(false);
-                if (ok)
-                    content.Status = QuarevelEnum.ContentStatus.CheckedIn;
-                else
-                    content.Status = QuarevelEnum.ContentStatus.Error;
+                content.Status = QuarevelEnum.ContentStatus.Error;
+                content.Information = ex.Message;
             }
 
             if (content.Status == QuarevelEnum.ContentStatus.CheckedIn)
@@ -447,7 +467,7 @@ namespace QuariTro
             Directory.CreateDirectory(thumbFolder);
             // The thumbnail page is first extracted as a PNG next to the source file. It is then
             // written into the thumbs folder, and the intermediate PNG is deleted.
-            var extractedThumb = content.LocalFile.Replace(".ai", ".png");
+            var extractedThumb = Path.ChangeExtension(content.LocalFile, ".png");
             string filename = Path.GetFileNameWithoutExtension(content.LocalFile) + "_thumb.png";
             var thumbPath = Path.Combine(thumbFolder, filename);
             // When no page is marked as thumbnail, page is null and is passed to GetThumbnailIndex

@@ -105,14 +105,14 @@ namespace QuariTro
 
         private async Task<HttpResponseMessage> PostJsonRequest(string url, string json)
         {
-            HttpClient httpClient = await GetClient(url);
+            using HttpClient httpClient = await GetClient(url);
             // A single request may run up to ten minutes before HttpClient cancels it.
             httpClient.Timeout = new TimeSpan(0, 10, 0);
             StringContent content = new StringContent(json, Encoding.UTF8, "application/json");
             var response = await httpClient.PostAsync(url, content);
             if (response != null)
             {
-                Notify.Send(this, new NotifyMessage(NotifyType.Debug, response.Content.ToString()), nameof(PostJsonRequest));
+                Notify.Send(this, new NotifyMessage(NotifyType.Debug, await response.Content.ReadAsStringAsync()), nameof(PostJsonRequest));
             }
             
             return response;
@@ -122,7 +122,7 @@ namespace QuariTro
         {
             try
             {
-                var response = await PostJsonRequest(Settings.URL, body);
+                using var response = await PostJsonRequest(Settings.URL, body);
                 string content = await response.Content.ReadAsStringAsync();
                 // On HTTP 200 the body must be a JSON object with a "value" field. Any value other
                 // than "ok" is parsed as JSON, and its errorMessage turns the call into a failure.

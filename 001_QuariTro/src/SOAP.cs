@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Http;
+using System.Security;
 using System.Text;
 using System.Threading.Tasks;
 using System.Web;
@@ -36,7 +37,7 @@ namespace QuariTro
               </soap:Body>
           </soap:Envelope>";
 
-      var response = await PostSoapRequest(Settings.URL, soapString);
+      using var response = await PostSoapRequest(Settings.URL, soapString);
       string content = await response.Content.ReadAsStringAsync();
 
       Notify.Send(this, new(NotifyType.Debug, content));
@@ -69,7 +70,7 @@ namespace QuariTro
               </soap:Body>
           </soap:Envelope>";
 
-      var response = await PostSoapRequest(Settings.URL, soapString);
+      using var response = await PostSoapRequest(Settings.URL, soapString);
       string content = await response.Content.ReadAsStringAsync();
 
       Notify.Send(this, new(NotifyType.Debug, content));
@@ -100,7 +101,7 @@ namespace QuariTro
               </soap:Body>
           </soap:Envelope>";
 
-      var response = await PostSoapRequest(Settings.URL, soapString);
+      using var response = await PostSoapRequest(Settings.URL, soapString);
       string content = await response.Content.ReadAsStringAsync();
 
       Notify.Send(this, new(NotifyType.Debug, content));
@@ -128,14 +129,14 @@ namespace QuariTro
                   <urn:UploadImage>
                     <urn:input>{guid}</urn:input>
                     <urn:clientId>{Settings.AgentId}</urn:clientId>
-                    <urn:name>{name}</urn:name>
-                    <urn:pageText>{pageText}</urn:pageText>
+                    <urn:name>{SecurityElement.Escape(name)}</urn:name>
+                    <urn:pageText>{SecurityElement.Escape(pageText)}</urn:pageText>
                     <urn:payload>{payload}</urn:payload>
                   </urn:UploadImage>
               </soap:Body>
           </soap:Envelope>";
 
-      var response = await PostSoapRequest(Settings.URL, soapString);
+      using var response = await PostSoapRequest(Settings.URL, soapString);
       string content = await response.Content.ReadAsStringAsync();
       Notify.Send(this, new(NotifyType.Debug, content));
 
@@ -163,7 +164,7 @@ namespace QuariTro
               </soap:Body>
           </soap:Envelope>";
 
-      var response = await PostSoapRequest(Settings.URL, soapString);
+      using var response = await PostSoapRequest(Settings.URL, soapString);
       string content = await response.Content.ReadAsStringAsync();
 
       Notify.Send(this, new(NotifyType.Debug, content));
@@ -185,7 +186,7 @@ namespace QuariTro
     #region Helper
     private async Task<HttpResponseMessage> PostSoapRequest(string url, string xmlString)
     {
-      var client = await GetClient(url);
+      using var client = await GetClient(url);
       // Ten minutes instead of HttpClient's 100-second default, so that large uploads can finish.
       // It must be set before the first request on this client.
       client.Timeout = new TimeSpan(0, 10, 0);
@@ -198,13 +199,20 @@ namespace QuariTro
 
     /// <summary>
     /// A non-200 body is parsed as XML and the first faultstring becomes the message, or "Unknown
-    /// error" if there is none. A body that is not XML makes LoadXml throw XmlException.
+    /// error" if there is none, as it is for a body that is not XML.
     /// </summary>
     private WebServiceResponse HandleError(string content)
     {
       string errorMessage = "Unknown error";
       XmlDocument doc = new();
-      doc.LoadXml(content);
+      try
+      {
+        doc.LoadXml(content);
+      }
+      catch (XmlException)
+      {
+        return new() { OK = false, Content = errorMessage };
+      }
 
 #pragma warning disable CS8604 // Possible null reference argument.
       XmlNodeList elemList = doc.GetElementsByTagName("faultstring");
@@ -219,7 +227,7 @@ namespace QuariTro
 
     /// <summary>
     /// Builds a new HttpClient for each request, with credentials chosen by
-    /// AuthenticationSettings.Type.
+    /// AuthenticationSettings.Type. The caller disposes it.
     /// </summary>
     private async Task<HttpClient> GetClient(string url)
     {

@@ -56,8 +56,8 @@ namespace QuariTro
     {
       IStorageSettings settings = null;
 
-      // Same mapping as the XML overload, keyed on the "type" property.
-      string type = (string)jsonNode["type"];
+      // Same mapping as the XML overload, keyed on the "type" property. A missing property gives "".
+      string type = (string)jsonNode["type"] ?? "";
 
       if (type.ToLower() == "ftp")
       {

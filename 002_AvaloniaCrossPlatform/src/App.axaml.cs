@@ -122,11 +122,12 @@ namespace AvaloniaCrossPlatform
             pendingArgs.Clear();
         }
 
-        protected async virtual void This_ShutdownRequested(object? sender, ShutdownRequestedEventArgs e)
+        protected virtual void This_ShutdownRequested(object? sender, ShutdownRequestedEventArgs e)
         {
             QuarevelLogger.LogInfo("Shutdown requested; saving items and settings");
 
-            await mainViewModel.SaveSettings();
+            // Waits for the save, off the UI thread, so the process cannot end before it is written.
+            Task.Run(mainViewModel.SaveSettings).GetAwaiter().GetResult();
         }
 
         private void App_UrlsOpened(object? sender, UrlOpenedEventArgs e)

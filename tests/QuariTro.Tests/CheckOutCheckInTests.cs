@@ -48,8 +48,10 @@ namespace QuariTro.Tests
             await CheckOutChangeCheckIn(service.Connect(protocol, auth), profile, () => File.ReadAllText(Path.Combine(service.Storage, "notes.txt")));
         }
 
-        [AvaloniaFact]
-        public async Task ChecksOutAndInFromFtpOverSoapBasic()
+        [AvaloniaTheory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public async Task ChecksOutAndInFromFtpOverSoapBasic(bool portInAddress)
         {
             var profile = new TestProfile();
             string ftpRoot = Directory.CreateDirectory(Path.Combine(profile.Root, "ftp", "docs")).Parent.FullName;
@@ -61,8 +63,8 @@ namespace QuariTro.Tests
                 ConnectorStandIn.WaitForPort(port);
                 var storage = new JsonObject
                 {
-                    ["type"] = "ftp", ["address"] = $"ftp://127.0.0.1:{port}", ["path"] = "docs",
-                    ["username"] = "ftpuser", ["password"] = "ftppass", ["port"] = port.ToString()
+                    ["type"] = "ftp", ["address"] = portInAddress ? $"ftp://127.0.0.1:{port}" : "ftp://127.0.0.1", ["path"] = "docs",
+                    ["username"] = "ftpuser", ["password"] = "ftppass", ["port"] = portInAddress ? "0" : port.ToString()
                 };
                 using var service = new ConnectorStandIn(profile, ConnectorStandIn.Item(Guid, "notes.txt", storage));
 
@@ -88,6 +90,23 @@ namespace QuariTro.Tests
             var row = await TestProfile.Row(vm, "no-such-item", "Error", "CheckedOut");
             Assert.Equal("Error", row.Status);
             Assert.Equal("Item no-such-item not found.", row.Information);
+        }
+
+        [AvaloniaTheory]
+        [InlineData("/missing", "Unknown error")]
+        [InlineData(null, "Connection refused")]
+        public async Task SoapServiceFailureEndsInError(string path, string information)
+        {
+            var profile = new TestProfile();
+            using var service = new ConnectorStandIn(profile, ConnectorStandIn.Item(Guid, "notes.txt"));
+            var vm = service.Connect(SOAP, Basic);
+            vm.Settings.WebServiceURL = path == null ? $"http://127.0.0.1:{ConnectorStandIn.FreePort()}/soap" : service.Url + path;
+
+            vm.HandleArgs([$"quarevel:?action=checkout&guid={Guid}"]);
+
+            var row = await TestProfile.Row(vm, Guid, "Error", "CheckedOut");
+            Assert.Equal("Error", row.Status);
+            Assert.Contains(information, row.Information);
         }
 
         [AvaloniaTheory]

@@ -70,9 +70,9 @@ namespace QuariTro.Tests
                 written = File.Exists(log) ? Encoding.UTF8.GetString(File.ReadAllBytes(log).Skip((int)logStart).ToArray()) : "";
             }
             Assert.Contains("GDP_LICENSE_KEY missing.", written);
-            await Task.Delay(500);
+            row = await TestProfile.Row(vm, Guid, "Error", "CheckedIn");
+            Assert.Equal(("Error", "GDP_LICENSE_KEY missing."), (row.Status, row.Information));
             Assert.Empty(Received(service));
-            Assert.NotEqual("CheckedIn", row.Status);
         }
 
         [AvaloniaFact]

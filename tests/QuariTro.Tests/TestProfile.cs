@@ -1,7 +1,10 @@
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.ReactiveUI;
+using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using AvaloniaCrossPlatform;
 using AvaloniaCrossPlatform.Models;
@@ -44,18 +47,39 @@ namespace QuariTro.Tests
 
         /// <summary>
         /// Starts the program's own App as Program.Main does: a classic desktop lifetime with the
-        /// arguments, then the framework's start, then the main window shown.
+        /// arguments, then the framework's start, then the main window shown. Dialogs go to the
+        /// current application's lifetime, which the test session set up without one; its field
+        /// is set too.
         /// </summary>
         public static ClassicDesktopStyleApplicationLifetime StartApp(params string[] args)
         {
             var app = new App();
             var desktop = new ClassicDesktopStyleApplicationLifetime { Args = args };
             app.ApplicationLifetime = desktop;
+            typeof(Application).GetField("_applicationLifetime", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(Application.Current, desktop);
             app.Initialize();
             app.OnFrameworkInitializationCompleted();
             desktop.MainWindow.Show();
             Dispatcher.UIThread.RunJobs();
             return desktop;
+        }
+
+        /// <summary>
+        /// Waits for a dialog over the main window that shows the text, and clicks its button.
+        /// </summary>
+        public static async Task Answer(ClassicDesktopStyleApplicationLifetime desktop, string text, string button)
+        {
+            for (int i = 0; i < 200; i++)
+            {
+                var dialog = desktop.MainWindow.OwnedWindows.FirstOrDefault(w => w.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text.Contains(text)));
+                if (dialog != null)
+                {
+                    dialog.GetLogicalDescendants().OfType<Button>().Single(b => (string)b.Content == button).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                    return;
+                }
+                await Task.Delay(50);
+            }
+            throw new Xunit.Sdk.XunitException($"No dialog showed {text}.");
         }
 
         /// <summary>

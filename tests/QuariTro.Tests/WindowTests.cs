@@ -1,14 +1,19 @@
 using System.Reactive.Linq;
+using System.Reflection;
 using System.Text.Json.Nodes;
 using System.Threading;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Platform.Storage;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using AvaloniaCrossPlatform;
 using AvaloniaCrossPlatform.Models;
+using AvaloniaCrossPlatform.Services;
 using AvaloniaCrossPlatform.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using static QuariTro.IAuthenticationSettings.AuthorizationType;
 using static QuariTro.IWebServiceSettings.WebServiceProtocol;
@@ -16,7 +21,7 @@ using static QuariTro.IWebServiceSettings.WebServiceProtocol;
 namespace QuariTro.Tests
 {
     /// <summary>
-    /// Jobs 2, 4, 5 (as a link), 6, 7 and 10 through App and MainViewModel as the program joins them.
+    /// Jobs 2, 3, 4, 5 (as a link), 6, 7 and 10 through App and MainViewModel as the program joins them.
     /// </summary>
     public class WindowTests
     {
@@ -56,6 +61,54 @@ namespace QuariTro.Tests
                 (again.CheckOutFolder, again.QuarevelUserName, again.WebServiceURL, again.WebServicePassword, again.WebServiceProtocol, again.AuthorizationType));
         }
 
+        [AvaloniaFact]
+        public void ShutdownRequestSavesSettingsBeforeItReturns()
+        {
+            var profile = new TestProfile();
+            var desktop = TestProfile.StartApp();
+            ((MainViewModel)desktop.MainWindow.DataContext).Settings.WebServiceURL = "http://erp/ws";
+            var requested = (EventHandler<ShutdownRequestedEventArgs>)typeof(ClassicDesktopStyleApplicationLifetime)
+                .GetField(nameof(desktop.ShutdownRequested), BindingFlags.NonPublic | BindingFlags.Instance).GetValue(desktop);
+
+            requested(desktop, new ShutdownRequestedEventArgs());
+
+            var saved = JsonNode.Parse(File.ReadAllText(Path.Combine(profile.QuarevelFolder, "Settings.json")));
+            Assert.Equal("http://erp/ws", (string)saved["WebServiceURL"]);
+        }
+
+        private sealed class FolderPicker(IStorageFolder folder) : IFilesService
+        {
+            public Task<IStorageFile> OpenFileAsync() => throw new NotSupportedException();
+            public Task<IStorageFile> SaveFileAsync() => throw new NotSupportedException();
+            public Task<IStorageFolder> SelectFolderAsync() => Task.Run(() => folder);
+        }
+
+        [AvaloniaFact]
+        public async Task BrowseShowsPickedFolder()
+        {
+            var profile = new TestProfile();
+            var desktop = TestProfile.StartApp();
+            var folder = await desktop.MainWindow.StorageProvider.TryGetFolderFromPathAsync(profile.CheckOutFolder);
+            typeof(App).GetProperty(nameof(App.Services)).SetValue(Application.Current, new ServiceCollection().AddSingleton<IFilesService>(new FolderPicker(folder)).BuildServiceProvider());
+            try
+            {
+                desktop.MainWindow.GetVisualDescendants().OfType<TabControl>().Single().SelectedIndex = 1;
+                Dispatcher.UIThread.RunJobs();
+                var browse = desktop.MainWindow.GetVisualDescendants().OfType<Button>().Single(b => (string)b.Content == "Browse");
+                var box = desktop.MainWindow.GetVisualDescendants().OfType<TextBox>().Single(t => t.Watermark == "Enter your image folder");
+
+                browse.Command.Execute(null);
+
+                for (int i = 0; i < 100 && box.Text != profile.CheckOutFolder; i++)
+                    await Task.Delay(50);
+                Assert.Equal(profile.CheckOutFolder, box.Text);
+            }
+            finally
+            {
+                typeof(App).GetProperty(nameof(App.Services)).SetValue(Application.Current, null);
+            }
+        }
+
         [AvaloniaTheory]
         [InlineData("soap", "BASIC", SOAP, Basic)]
         [InlineData("gopher", "kerberos", REST, NTLM)]
@@ -63,7 +116,9 @@ namespace QuariTro.Tests
         {
             var profile = new TestProfile();
             File.WriteAllText(Path.Combine(profile.QuarevelFolder, "Settings.json"), """{"WebServiceProtocol":1,"AuthorizationType":1}""");
-            TestProfile.StartApp($"quarevel:?action=config&username=ann&password=pw&url=http://erp/ws&tokenurl=http://erp/token&protocol={protocol}&authtype={authtype}");
+            var desktop = TestProfile.StartApp($"quarevel:?action=config&username=ann&password=pw&url=http://erp/ws&tokenurl=http://erp/token&protocol={protocol}&authtype={authtype}");
+
+            await TestProfile.Answer(desktop, "http://erp/ws", "OK");
 
             for (int i = 0; i < 200 && !File.ReadAllText(Path.Combine(profile.QuarevelFolder, "Settings.json")).Contains("ann"); i++)
                 await Task.Delay(50);
@@ -71,6 +126,21 @@ namespace QuariTro.Tests
             Assert.Equal(("ann", "pw", "http://erp/ws", "http://erp/token", (int)expectedProtocol, (int)expectedAuth),
                 ((string)saved["WebServiceUserName"], (string)saved["WebServicePassword"], (string)saved["WebServiceURL"], (string)saved["WebServiceTokenURL"],
                  (int)saved["WebServiceProtocol"], (int)saved["AuthorizationType"]));
+        }
+
+        [AvaloniaFact]
+        public async Task ConfigLinkAnsweredCancelChangesNothing()
+        {
+            var profile = new TestProfile();
+            string settings = Path.Combine(profile.QuarevelFolder, "Settings.json");
+            File.WriteAllText(settings, """{"WebServiceURL":"http://erp/ws","WebServiceProtocol":1,"AuthorizationType":1}""");
+            var desktop = TestProfile.StartApp("quarevel:?action=config&username=eve&password=pw&url=http://elsewhere/ws");
+
+            await TestProfile.Answer(desktop, "http://elsewhere/ws", "Cancel");
+
+            await Task.Delay(500);
+            Assert.Equal("""{"WebServiceURL":"http://erp/ws","WebServiceProtocol":1,"AuthorizationType":1}""", File.ReadAllText(settings));
+            Assert.Equal("http://erp/ws", ((MainViewModel)desktop.MainWindow.DataContext).Settings.WebServiceURL);
         }
 
         [AvaloniaFact]
@@ -94,10 +164,12 @@ namespace QuariTro.Tests
         public async Task SecondStartHandsLinkToRunningWindow()
         {
             var profile = new TestProfile();
-            var vm = (MainViewModel)TestProfile.StartApp().MainWindow.DataContext;
+            var desktop = TestProfile.StartApp();
+            var vm = (MainViewModel)desktop.MainWindow.DataContext;
             using var running = new Mutex(true, "Quarevel.ImageConnector", out _);
 
             typeof(App).Assembly.EntryPoint.Invoke(null, [new[] { "quarevel:?action=config&username=handed&protocol=rest" }]);
+            await TestProfile.Answer(desktop, "Load this configuration?", "OK");
 
             for (int i = 0; i < 200 && vm.Settings.WebServiceUserName != "handed"; i++)
                 await Task.Delay(50);

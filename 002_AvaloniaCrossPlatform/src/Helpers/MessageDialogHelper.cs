@@ -9,8 +9,12 @@ namespace AvaloniaCrossPlatform.Helpers
 {
     public static class MessageDialogHelper
     {
-        public static async Task ShowMessage(string message, string[] buttons)
+        /// <summary>
+        /// Returns the text of the button that closed the dialog, or null.
+        /// </summary>
+        public static async Task<string> ShowMessage(string message, string[] buttons)
         {
+            string clicked = null;
             var grid = new StackPanel
             {
                 VerticalAlignment = VerticalAlignment.Center,
@@ -51,6 +55,7 @@ namespace AvaloniaCrossPlatform.Helpers
 
                 btn.Click += (_, __) =>
                 {
+                    clicked = buttonText;
                     msgBox.Close();
                 };
 
@@ -63,6 +68,7 @@ namespace AvaloniaCrossPlatform.Helpers
             {
                 await msgBox.ShowDialog(desktop.MainWindow);
             }
+            return clicked;
         }
     }
 }

@@ -100,15 +100,16 @@ namespace AvaloniaCrossPlatform.ViewModels
 
         private void ContentMgt_StatusUpdate(string guid, string status, string info)
         {
-            var item = Items.FirstOrDefault(i => i.Guid == guid);
-            if (item != null)
+            // Items is only read on the UI thread, where rows are added and removed.
+            global::Avalonia.Threading.Dispatcher.UIThread.Post(() =>
             {
-                global::Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+                var item = Items.FirstOrDefault(i => i.Guid == guid);
+                if (item != null)
                 {
                     item.Status = status;
                     item.Information = info;
-                });
-            }
+                }
+            });
         }
 
         private void OnContentAdded(QuarevelContent content)
@@ -130,17 +131,17 @@ namespace AvaloniaCrossPlatform.ViewModels
 
         private void OnContentUpdated(QuarevelContent content)
         {
-            var item = Items.FirstOrDefault(i => i.Guid == content.Guid);
-            if (item != null)
+            global::Avalonia.Threading.Dispatcher.UIThread.Post(() =>
             {
-                global::Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+                var item = Items.FirstOrDefault(i => i.Guid == content.Guid);
+                if (item != null)
                 {
                     item.Status = content.Status.ToString();
                     item.Information = content.Information;
                     item.File = content.LocalFile;
                     item.Name = content.Name;
-                });
-            }
+                }
+            });
         }
 
         private void OnRenamed(object sender, RenamedEventArgs e)
@@ -201,13 +202,14 @@ namespace AvaloniaCrossPlatform.ViewModels
         {
             var files = App.Current?.Services?.GetService<IFilesService>();
             if (files == null) return;
+            // The folder is set on the UI thread, which the Browse button's command runs on.
             files.SelectFolderAsync().ContinueWith(t =>
             {
-                if (t.Result != null)
+                if (t.IsCompletedSuccessfully && t.Result != null)
                 {
                     Settings.CheckOutFolder = t.Result.TryGetLocalPath();
                 }
-            });
+            }, TaskScheduler.FromCurrentSynchronizationContext());
         }
 
         private void CheckOut(NameValueCollection queryString)
@@ -221,10 +223,15 @@ namespace AvaloniaCrossPlatform.ViewModels
 
         private async void LoadConfigString(NameValueCollection queryString)
         {
-            Settings.WebServiceUserName = queryString["username"];
-            Settings.WebServicePassword = queryString["password"];
-            Settings.WebServiceURL = queryString["url"];
-            Settings.WebServiceTokenURL = queryString["tokenurl"];
+            // A link can come from any page or mail, so the user confirms before it is applied.
+            // Values the link leaves out keep their current settings.
+            string answer = await global::Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
+                MessageDialogHelper.ShowMessage($"Load this configuration?\n{queryString["url"] ?? Settings.WebServiceURL}", ["OK", "Cancel"]));
+            if (answer != "OK") return;
+            Settings.WebServiceUserName = queryString["username"] ?? Settings.WebServiceUserName;
+            Settings.WebServicePassword = queryString["password"] ?? Settings.WebServicePassword;
+            Settings.WebServiceURL = queryString["url"] ?? Settings.WebServiceURL;
+            Settings.WebServiceTokenURL = queryString["tokenurl"] ?? Settings.WebServiceTokenURL;
 
             string protocol = queryString["protocol"];
             string authtype = queryString["authtype"];
