@@ -211,7 +211,7 @@ namespace QuariTro.Tests
             var open = Menu(desktop, header);
             open.Command.Execute(open.CommandParameter);
 
-            for (int i = 0; i < 200 && !File.Exists(profile.Opened); i++)
+            for (int i = 0; i < 200 && !(File.Exists(profile.Opened) && File.ReadAllText(profile.Opened).EndsWith("\n")); i++)
                 await Task.Delay(50);
             Assert.Equal(folder ? profile.CheckOutFolder : file, File.ReadAllText(profile.Opened).Trim());
         }
