@@ -64,27 +64,27 @@ namespace QuariTro
         /// </summary>
         public QuarevelContent(JsonObject jsonObject)
         {
-            JsonNode jn = JsonNode.Parse(jsonObject["value"].ToString());
+            JsonNode value = JsonNode.Parse(jsonObject["value"].ToString());
 
             Updated = DateTime.Now;
-            Guid = (string)jn["guid"];
-            var jv = (string)jn["errorMessage"];
-            if (jv != null)
+            Guid = (string)value["guid"];
+            var errorMessage = (string)value["errorMessage"];
+            if (errorMessage != null)
             {
                 Status = QuarevelEnum.ContentStatus.Error;
-                Information = jv;
+                Information = errorMessage;
             }
             else
             {
                 Pages = new List<QuarevelPage>();
 
-                Name = (string)jn["name"];
-                Filename = (string)jn["filename"];
-                Template = (string)jn["template"];
-                var jp = (JsonArray)jn["pages"];
-                if (jp != null)
+                Name = (string)value["name"];
+                Filename = (string)value["filename"];
+                Template = (string)value["template"];
+                var pages = (JsonArray)value["pages"];
+                if (pages != null)
                 {
-                    foreach (var p in jp)
+                    foreach (var p in pages)
                     {
                         var name = (string)p["name"];
                         var pattern = (string)p["pattern"];
@@ -95,16 +95,16 @@ namespace QuariTro
                             Pages.Add(new QuarevelPage(name, pattern, thumbnail));
                     }
                 }
-                var storage = jn["storage"];
+                var storage = value["storage"];
 
                 StorageSettings = StorageFactory.GetStorageSettings(storage);
                 StorageType = StorageSettings.Type.ToString();
 
                 // The int casts throw when dpi or crop is missing. A value of 0 selects the
                 // GDPictureHelper defaults.
-                DPI = (int)jn["dpi"];
+                DPI = (int)value["dpi"];
 
-                Crop = (int)jn["crop"];
+                Crop = (int)value["crop"];
             }
         }
 

@@ -388,7 +388,6 @@ namespace QuariTro
             // A file that does not end in ".ai" yields no images, so this step succeeds with
             // nothing sent.
             var images = CreateQuarevelImages(content) ?? new List<QuarevelImage>();
-            int count = 1;
             foreach (var image in images)
             {
                 StatusUpdate?.Invoke(content.Guid, $"Uploading image: {image.Identifier}", "");
@@ -401,8 +400,6 @@ namespace QuariTro
                 {
                     return new QuarevelResult { Success = false, Message = result.Content };
                 }
-
-                count++;
             }
 
             return new QuarevelResult { Success = true };
@@ -470,8 +467,8 @@ namespace QuariTro
             var extractedThumb = Path.ChangeExtension(content.LocalFile, ".png");
             string filename = Path.GetFileNameWithoutExtension(content.LocalFile) + "_thumb.png";
             var thumbPath = Path.Combine(thumbFolder, filename);
-            // When no page is marked as thumbnail, page is null and is passed to GetThumbnailIndex
-            // as null.
+            // When no page is marked as thumbnail, page is the default value, whose Pattern is
+            // null.
             var page = content.Pages.FirstOrDefault(p => p.Thumbnail);
             int thumbnailIndex = GDPictureHelper.GetThumbnailIndex(content.LocalFile, page);
             GDPictureHelper.ExtractFilesFromIndex(content.LocalFile, new Dictionary<string, int> { { extractedThumb, thumbnailIndex } });

@@ -133,7 +133,7 @@ namespace QuariTro
                    
                     if (token.ToString() != "ok")
                     {
-                        var errortoken = JsonNode.Parse(token.ToString().TrimStart().TrimEnd())["errorMessage"];
+                        var errortoken = JsonNode.Parse(token.ToString().Trim())["errorMessage"];
                         if (errortoken != null)
                         {
                             return new WebServiceResponse() { OK = false, Content = (string)errortoken };

@@ -214,9 +214,7 @@ namespace QuariTro
         return new() { OK = false, Content = errorMessage };
       }
 
-#pragma warning disable CS8604 // Possible null reference argument.
       XmlNodeList elemList = doc.GetElementsByTagName("faultstring");
-#pragma warning restore CS8604 // Possible null reference argument.
 
       if (elemList != null && elemList.Count > 0)
       {
@@ -236,10 +234,10 @@ namespace QuariTro
       switch (type)
       {
         case IAuthenticationSettings.AuthorizationType.NTLM:
-          NTLMSettings ntml_settings = (NTLMSettings)Settings.AuthenticationSettings;
+          NTLMSettings ntlmSettings = (NTLMSettings)Settings.AuthenticationSettings;
           // Credentials apply only to this exact URL and the NTLM scheme.
           var credentialsCache = new CredentialCache{
-              { new Uri(url), "NTLM", new NetworkCredential(ntml_settings.Username, ntml_settings.Password)}
+              { new Uri(url), "NTLM", new NetworkCredential(ntlmSettings.Username, ntlmSettings.Password)}
           };
           client = new(new HttpClientHandler
           {
@@ -257,8 +255,8 @@ namespace QuariTro
         default:
           // Basic and any other type read Username and Password through BasicSettings. For example,
           // "user:pw" gives the header "Basic dXNlcjpwdw==".
-          BasicSettings basic_settings = (BasicSettings)Settings.AuthenticationSettings;
-          string byteString = basic_settings.Username + ":" + basic_settings.Password;
+          BasicSettings basicSettings = (BasicSettings)Settings.AuthenticationSettings;
+          string byteString = basicSettings.Username + ":" + basicSettings.Password;
           var byteArray = Encoding.UTF8.GetBytes(byteString);
           string credentials = "Basic " + Convert.ToBase64String(byteArray);
           client.DefaultRequestHeaders.Add("Authorization", credentials);

@@ -23,9 +23,7 @@ namespace QuariTro
       // Template, when set, names the remote file. The local copy is still named Filename.
       string filename = String.IsNullOrEmpty(content.Template) ? content.Filename : content.Template;
 
-      var x = await storage.Download(filename, content.LocalFile);
-
-      return x;
+      return await storage.Download(filename, content.LocalFile);
     }
 
     public async Task<QuarevelResult> UploadFile(QuarevelContent content)
@@ -36,9 +34,7 @@ namespace QuariTro
 
       var storage = StorageFactory.GetStorage(content.StorageSettings);
 
-      var x = await storage.Upload(content.LocalFile, content.Filename);
-
-      return x;
+      return await storage.Upload(content.LocalFile, content.Filename);
     }
 
     #region Helper
