@@ -84,12 +84,12 @@ namespace AvaloniaCrossPlatform
             }
 
             // Queued start arguments are handled once the window is set up.
-            InitMainViewModelAsync();
+            InitMainViewModel();
 
             base.OnFrameworkInitializationCompleted();
         }
 
-        private void InitMainViewModelAsync()
+        private void InitMainViewModel()
         {
             mainViewModelReady = true;
             QuarevelLogger.LogInfo("MainViewModel settings and items loaded");

@@ -15,7 +15,7 @@ namespace AvaloniaCrossPlatform.Helpers
         public static async Task<string> ShowMessage(string message, string[] buttons)
         {
             string clicked = null;
-            var grid = new StackPanel
+            var stkContent = new StackPanel
             {
                 VerticalAlignment = VerticalAlignment.Center,
                 HorizontalAlignment = HorizontalAlignment.Center,
@@ -29,7 +29,7 @@ namespace AvaloniaCrossPlatform.Helpers
                 TextAlignment = TextAlignment.Center,
                 FontSize = 16
             };
-            grid.Children.Add(txtMessage);
+            stkContent.Children.Add(txtMessage);
 
             var stkButtons = new StackPanel
             {
@@ -42,7 +42,7 @@ namespace AvaloniaCrossPlatform.Helpers
             {
                 Width = 400,
                 Height = 200,
-                Content = grid
+                Content = stkContent
             };
 
             foreach (var buttonText in buttons)
@@ -62,7 +62,7 @@ namespace AvaloniaCrossPlatform.Helpers
                 stkButtons.Children.Add(btn);
             }
 
-            grid.Children.Add(stkButtons);
+            stkContent.Children.Add(stkButtons);
 
             if (Avalonia.Application.Current.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
             {

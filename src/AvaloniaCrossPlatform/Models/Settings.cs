@@ -58,7 +58,7 @@ namespace AvaloniaCrossPlatform.Models
         public IAuthenticationSettings.AuthorizationType AuthorizationType
         {
             get { return authorizationType; }
-            set { SetProperty<IAuthenticationSettings.AuthorizationType>(ref authorizationType, value); }
+            set { SetProperty(ref authorizationType, value); }
         }
 
         private IWebServiceSettings.WebServiceProtocol webServiceProtocol;
@@ -66,7 +66,7 @@ namespace AvaloniaCrossPlatform.Models
         public IWebServiceSettings.WebServiceProtocol WebServiceProtocol
         {
             get { return webServiceProtocol; }
-            set { SetProperty<IWebServiceSettings.WebServiceProtocol>(ref webServiceProtocol, value); }
+            set { SetProperty(ref webServiceProtocol, value); }
         }
     }
 }

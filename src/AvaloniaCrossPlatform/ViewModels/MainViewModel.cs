@@ -1,4 +1,5 @@
 using Avalonia.Platform.Storage;
+using Avalonia.Threading;
 using AvaloniaCrossPlatform.Helpers;
 using AvaloniaCrossPlatform.Models;
 using AvaloniaCrossPlatform.Services;
@@ -10,6 +11,7 @@ using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Reactive;
 using System.IO;
 using System.Text.Json;
 using System.Web;
@@ -82,16 +84,16 @@ namespace AvaloniaCrossPlatform.ViewModels
 
         #region Commands
 
-        public ReactiveUI.ReactiveCommand<IList, System.Reactive.Unit> ContextMenuOpenCommand { get; }
-        public ReactiveUI.ReactiveCommand<IList, System.Reactive.Unit> ContextMenuOpenLocationCommand { get; }
-        public ReactiveUI.ReactiveCommand<IList, System.Reactive.Unit> ContextMenuCheckInCommand { get; }
-        public ReactiveUI.ReactiveCommand<IList, System.Reactive.Unit> ContextMenuCheckOutCommand { get; }
-        public ReactiveUI.ReactiveCommand<IList, System.Reactive.Unit> ContextMenuDeleteCommand { get; }
-        public ReactiveUI.ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> BrowseButtonCommand { get; }
+        public ReactiveCommand<IList, Unit> ContextMenuOpenCommand { get; }
+        public ReactiveCommand<IList, Unit> ContextMenuOpenLocationCommand { get; }
+        public ReactiveCommand<IList, Unit> ContextMenuCheckInCommand { get; }
+        public ReactiveCommand<IList, Unit> ContextMenuCheckOutCommand { get; }
+        public ReactiveCommand<IList, Unit> ContextMenuDeleteCommand { get; }
+        public ReactiveCommand<Unit, Unit> BrowseButtonCommand { get; }
         /// <summary>
         /// Command to save settings to json file.
         /// </summary>
-        public ReactiveUI.ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> SaveSettingsCommand { get; }
+        public ReactiveCommand<Unit, Unit> SaveSettingsCommand { get; }
 
 
         #endregion
@@ -101,7 +103,7 @@ namespace AvaloniaCrossPlatform.ViewModels
         private void ContentMgt_StatusUpdate(string guid, string status, string info)
         {
             // Items is only read on the UI thread, where rows are added and removed.
-            global::Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+            Dispatcher.UIThread.Post(() =>
             {
                 var item = Items.FirstOrDefault(i => i.Guid == guid);
                 if (item != null)
@@ -114,7 +116,7 @@ namespace AvaloniaCrossPlatform.ViewModels
 
         private void OnContentAdded(QuarevelContent content)
         {
-            global::Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+            Dispatcher.UIThread.Post(() =>
             {
                 Items.Add(new()
                 {
@@ -131,7 +133,7 @@ namespace AvaloniaCrossPlatform.ViewModels
 
         private void OnContentUpdated(QuarevelContent content)
         {
-            global::Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+            Dispatcher.UIThread.Post(() =>
             {
                 var item = Items.FirstOrDefault(i => i.Guid == content.Guid);
                 if (item != null)
@@ -225,7 +227,7 @@ namespace AvaloniaCrossPlatform.ViewModels
         {
             // A link can come from any page or mail, so the user confirms before it is applied.
             // Values the link leaves out keep their current settings.
-            string answer = await global::Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
+            string answer = await Dispatcher.UIThread.InvokeAsync(() =>
                 MessageDialogHelper.ShowMessage($"Load this configuration?\n{queryString["url"] ?? Settings.WebServiceURL}", ["OK", "Cancel"]));
             if (answer != "OK") return;
             Settings.WebServiceUserName = queryString["username"] ?? Settings.WebServiceUserName;
@@ -258,7 +260,7 @@ namespace AvaloniaCrossPlatform.ViewModels
             }
             await SaveSettings();
 
-            global::Avalonia.Threading.Dispatcher.UIThread.Post(async () =>
+            Dispatcher.UIThread.Post(async () =>
             {
                 await MessageDialogHelper.ShowMessage("Configuration has been loaded.", ["OK"]);
             });
