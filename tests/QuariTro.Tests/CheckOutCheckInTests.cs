@@ -11,8 +11,8 @@ using static QuariTro.IWebServiceSettings.WebServiceProtocol;
 namespace QuariTro.Tests
 {
     /// <summary>
-    /// Jobs 5, 8 and 9 through MainViewModel's link handler and menu commands, against the
-    /// web-service stand-in.
+    /// Check-out by link, check-out again and check-in through MainViewModel's link handler and
+    /// menu commands, against the web-service stand-in.
     /// </summary>
     public class CheckOutCheckInTests
     {

@@ -13,7 +13,7 @@ using static QuariTro.IWebServiceSettings.WebServiceProtocol;
 namespace QuariTro.Tests
 {
     /// <summary>
-    /// Job 9 for an .ai file: page images and thumbnail, behind the imaging licence check.
+    /// Check-in of an .ai file: page images and thumbnail, behind the imaging licence check.
     /// </summary>
     public class ImageTests
     {

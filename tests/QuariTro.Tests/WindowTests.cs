@@ -21,7 +21,8 @@ using static QuariTro.IWebServiceSettings.WebServiceProtocol;
 namespace QuariTro.Tests
 {
     /// <summary>
-    /// Jobs 2, 3, 4, 5 (as a link), 6, 7 and 10 through App and MainViewModel as the program joins them.
+    /// Settings, Browse, config and check-out links, a second start, Open and Delete through App and
+    /// MainViewModel as the program joins them.
     /// </summary>
     public class WindowTests
     {
